@@ -24,8 +24,6 @@ namespace Teltanex.CryptoServer.Example
                 }
                 Console.WriteLine(connections.getConnectionString(args[2], args[3]));
 
-                // The cache is shared, so it is cleared before the read-only instance reads.
-                connections.CacheReset();
                 clsConnectionsStrings readOnly = new clsConnectionsStrings();
                 Console.WriteLine(readOnly.getConnectionString(args[2], args[3]));
                 Console.WriteLine(readOnly.ConnXml.OuterXml);

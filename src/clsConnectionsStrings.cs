@@ -126,10 +126,12 @@ namespace Teltanex.CryptoServer
             Server = Server.ToUpper();
             Module = Module.ToUpper();
             string aux = string.Empty;
-            // The cache key is the plain concatenation of the upper-cased server and module names.
-            if (ConnectionStringList.Contains(Server + Module))
+            // The cache key joins the upper-cased server and module names with "/", which no element
+            // name holds, and read-only instances keep their hex bundles under keys of their own.
+            string key = Server + "/" + Module + (WithPassword ? "" : "/bundle");
+            if (ConnectionStringList.Contains(key))
             {
-                aux = ConnectionStringList[Server + Module].ToString();
+                aux = ConnectionStringList[key].ToString();
             }
 
             // An empty cached value counts as a miss, so entries that are not found are read from
@@ -137,7 +139,7 @@ namespace Teltanex.CryptoServer
             if (string.IsNullOrEmpty(aux))
             {
                 aux = getConnectionStringFromXML(Server, Module);
-                ConnectionStringList[Server + Module] = aux;
+                ConnectionStringList[key] = aux;
             }
             return aux;
         }
@@ -155,7 +157,7 @@ namespace Teltanex.CryptoServer
             Server = Server.ToUpper();
             Module = Module.ToUpper();
             //Guardamos string en lista precargada
-            ConnectionStringList[Server + Module] = ConnectionString;
+            ConnectionStringList[Server + "/" + Module] = ConnectionString;
             
             string CS = Encryptor(ConnectionString);
             XmlElement root = connXml.DocumentElement;

@@ -71,10 +71,11 @@ namespace Teltanex.CryptoServer.Tests
         public void ReadOnlyInstanceHandsOutTheBundleAndCannotWrite()
         {
             const string Value = "Data Source=db1;Password=x;";
-            new clsConnectionsStrings("admin", "s3cret").modConnectionString("srvD", "mod", Value);
+            clsConnectionsStrings writer = new clsConnectionsStrings("admin", "s3cret");
+            writer.modConnectionString("srvD", "mod", Value);
 
+            // The writer has cached the plain text; the read-only instance still gets the bundle.
             clsConnectionsStrings readOnly = new clsConnectionsStrings();
-            readOnly.CacheReset();
             string bundle = readOnly.getConnectionString("srvD", "mod");
 
             XmlDocument file = new XmlDocument();
@@ -85,6 +86,11 @@ namespace Teltanex.CryptoServer.Tests
             Assert.Equal(32, key.Length);
             Assert.Equal(16, vector.Length);
             Assert.Equal("0010" + key + Value.Length.ToString("X4") + cipher.Length.ToString("X4") + cipher + "0008" + vector, bundle);
+
+            // Once the reader has cached the bundle, a credentialed instance still reads plain text.
+            readOnly.CacheReset();
+            readOnly.getConnectionString("srvD", "mod");
+            Assert.Equal(Value, writer.getConnectionString("srvD", "mod"));
 
             Exception e = Assert.Throws<Exception>(() => readOnly.modConnectionString("srvD", "mod", "y"));
             Assert.Equal("No tiene permisos para modificar este archivo", e.Message);

@@ -100,15 +100,15 @@ namespace Teltanex.CryptoServer
                     // key, plain length 25 and an 8-byte vector it begins "0010", then 32 hex
                     // chars, then "0019", and the vector part is "0008" plus 16 hex chars. The key
                     // lengths are counted in bytes, not hex chars.
-                    string C1id;
-                    C1id = Key.Length.ToString("X4");
-                    C1id += ToString(Key);
-                    C1id += int.Parse(myNavigator.GetAttribute("C1", "")).ToString("X4");
-                    C1id += result.Length.ToString("X4");
-                    C1id += result;
-                    C1id += Vector.Length.ToString("X4");
-                    C1id += ToString(Vector);
-                    return C1id;
+                    string bundle;
+                    bundle = Key.Length.ToString("X4");
+                    bundle += ToString(Key);
+                    bundle += int.Parse(myNavigator.GetAttribute("C1", "")).ToString("X4");
+                    bundle += result.Length.ToString("X4");
+                    bundle += result;
+                    bundle += Vector.Length.ToString("X4");
+                    bundle += ToString(Vector);
+                    return bundle;
                 }
             }
             else
